@@ -16,6 +16,7 @@ JsonArray screen = JsonNode.Parse(File.ReadAllText(args.Length > 0 ? args[0] : P
 int pid = Environment.ProcessId;
 var published = new List<string>();
 var fields = new Dictionary<string, string>();
+var shownValues = new Dictionary<string, string>();
 void Close(PosixSignalContext signal)
 {
     published.ForEach(File.Delete);
@@ -39,7 +40,9 @@ void PublishValues(JsonObject control, int hwnd)
         string file = $"{hwnd}-{fields.Count + 1}.value";
         Publish(file, (string)value!);
         control["ValueFile"] = file;
-        fields[Path.Combine(desktop, file)] = (string)control["AutomationId"]!;
+        string path = Path.Combine(desktop, file);
+        fields[path] = (string)control["AutomationId"]!;
+        shownValues[path] = (string)value!;
     }
     foreach (JsonNode? child in control["Children"]?.AsArray() ?? new JsonArray())
     {
@@ -59,7 +62,6 @@ for (int z = 0; z < screen.Count; z++)
 }
 Console.WriteLine($"PaymentDesk {pid}: {screen.Count} windows in {desktop}");
 
-var shownValues = fields.Keys.ToDictionary(file => file, File.ReadAllText);
 while (true)
 {
     Thread.Sleep(100);

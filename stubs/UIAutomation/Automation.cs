@@ -134,7 +134,7 @@ namespace System.Windows.Automation
 
         public bool TryGetCurrentPattern(AutomationPattern pattern, out object patternObject)
         {
-            patternObject = pattern == ValuePattern.Pattern && ValueFile != null ? new ValuePattern(ValueFile) : null;
+            patternObject = pattern == ValuePattern.Pattern && ValueFile is string file ? new ValuePattern(file) : null;
             return patternObject != null;
         }
     }

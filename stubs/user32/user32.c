@@ -37,9 +37,8 @@ static int read_window(intptr_t hwnd, struct window *w)
     return ok;
 }
 
-/* Calls fn(window, lparam) for each published window accepted by the filter; stops when fn
- * returns 0. */
-static void each_window(int (*filter)(struct window *, void *), void *arg, enum_proc fn, intptr_t lparam)
+/* Calls visit(window, arg) for each published window; stops when visit returns 0. */
+static void each_window(int (*visit)(struct window *, void *), void *arg)
 {
     char buf[4096];
     DIR *dir = opendir(desktop(buf, sizeof buf));
@@ -49,17 +48,24 @@ static void each_window(int (*filter)(struct window *, void *), void *arg, enum_
         struct window w;
         char *end;
         long hwnd = strtol(e->d_name, &end, 10);
-        if (strcmp(end, ".win") != 0 || !read_window(hwnd, &w) || !filter(&w, arg)) continue;
-        if (!fn(hwnd, lparam)) break;
+        if (strcmp(end, ".win") != 0 || !read_window(hwnd, &w)) continue;
+        if (!visit(&w, arg)) break;
     }
     closedir(dir);
 }
 
-static int of_thread(struct window *w, void *arg) { return w->thread == *(int *)arg; }
+struct of_thread { int thread; enum_proc fn; intptr_t lparam; };
+
+static int call_if_of_thread(struct window *w, void *arg)
+{
+    struct of_thread *t = arg;
+    return w->thread != t->thread || t->fn(w->hwnd, t->lparam);
+}
 
 int EnumThreadWindows(int thread, enum_proc fn, intptr_t lparam)
 {
-    each_window(of_thread, &thread, fn, lparam);
+    struct of_thread t = { thread, fn, lparam };
+    each_window(call_if_of_thread, &t);
     return 1;
 }
 
@@ -85,16 +91,14 @@ static int is_above(struct window *w, void *arg)
 {
     struct above *a = arg;
     if (w->z < a->z && (!a->hwnd || w->z > a->best)) { a->hwnd = w->hwnd; a->best = w->z; }
-    return 0;
+    return 1;
 }
-
-static int keep_going(intptr_t hwnd, intptr_t lparam) { return 1; }
 
 intptr_t GetWindow(intptr_t hwnd, unsigned cmd)
 {
     struct window w;
     if (cmd != 3 || !read_window(hwnd, &w)) return 0;
     struct above a = { w.z, 0, 0 };
-    each_window(is_above, &a, keep_going, 0);
+    each_window(is_above, &a);
     return a.hwnd;
 }
