@@ -614,8 +614,8 @@ namespace UniversalIntegrator
         private async Task<bool> SetPaymentInfo(PaymentSchema schema, PaymentPayload payload)
         {
             // Five writes run in parallel on the thread pool. TransactionIdPath is only ever
-            // written, never read, and each write's own true or false is discarded.
-            var tasks = new List<Task>
+            // written, never read.
+            var tasks = new List<Task<bool>>
             {
                 Task.Run(async () => await SetControlValue(schema, schema.AmountPath, payload.Amount)),
                 Task.Run(async () => await SetControlValue(schema, schema.ChartNumberPath, payload.ChartNumber)),
@@ -624,10 +624,10 @@ namespace UniversalIntegrator
                 Task.Run(async () => await SetControlValue(schema, schema.TransactionIdPath, payload.TransactionId))
             };
 
-            await Task.WhenAll(tasks);
-            // Returns true once all writes finish, whatever each one reported. Only an exception,
-            // such as a PanicException from window lookup, stops this from completing.
-            return true;
+            bool[] results = await Task.WhenAll(tasks);
+            // Returns true only when every write reported true. Only an exception, such as a
+            // PanicException from window lookup, stops this from completing.
+            return results.All(result => result);
         }
 
         /// <summary>
@@ -895,9 +895,8 @@ namespace UniversalIntegrator
             var settings = (IDictionary<string, object>)input;
             PaymentSchema schema = new PaymentSchema(settings["paymentSchema"].ToString());
             PaymentPayload payload = new PaymentPayload(settings["paymentPayload"].ToString());
-            await SetPaymentInfo(schema, payload);
-            // Always true once SetPaymentInfo completes, even if some field writes returned false.
-            return true;
+            // False when any field write returned false.
+            return await SetPaymentInfo(schema, payload);
         }
     }
 }

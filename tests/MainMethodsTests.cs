@@ -130,6 +130,7 @@ public class MainMethodsTests : IClassFixture<PaymentDeskFixture>
     public async Task PostPaymentWritesTheFieldsBack()
     {
         string schema = JsonConvert.SerializeObject(Schema());
+        string original = "{\"amount\": \"$1,234.50\", \"chartNumber\": \"1001\", \"firstName\": \"Ada\", \"lastName\": \"Lovelace\", \"transactionId\": \"\"}";
         Func<string, Task<object>> post = payload =>
             methods.PostPayment(new Dictionary<string, object> { ["paymentSchema"] = schema, ["paymentPayload"] = payload });
         try
@@ -140,10 +141,16 @@ public class MainMethodsTests : IClassFixture<PaymentDeskFixture>
                 ((decimal)info["Amount"], (string)info["ChartNumber"], (string)info["FirstName"], (string)info["LastName"]));
             JToken fields = await Run(methods.ListFormFields, await WindowHandle());
             Assert.Equal("TX-42", (string)fields.Single(f => (string)f["AutomationId"] == "txtTransactionId")["Value"]);
+            Dictionary<string, object> missingField = Schema();
+            missingField["transactionIdPath"] = Field("txtNoSuchField");
+            Assert.Equal(false, await methods.PostPayment(new Dictionary<string, object>
+            {
+                ["paymentSchema"] = JsonConvert.SerializeObject(missingField), ["paymentPayload"] = original
+            }));
         }
         finally
         {
-            await post("{\"amount\": \"$1,234.50\", \"chartNumber\": \"1001\", \"firstName\": \"Ada\", \"lastName\": \"Lovelace\", \"transactionId\": \"\"}");
+            await post(original);
         }
     }
 
