@@ -44,7 +44,7 @@ void PublishValues(JsonObject control, int hwnd)
         fields[path] = (string)control["AutomationId"]!;
         shownValues[path] = (string)value!;
     }
-    foreach (JsonNode? child in control["Children"]?.AsArray() ?? new JsonArray())
+    foreach (JsonNode child in control["Children"]?.AsArray() ?? new JsonArray())
     {
         PublishValues(child!.AsObject(), hwnd);
     }
