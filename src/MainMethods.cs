@@ -143,15 +143,15 @@ namespace UniversalIntegrator
         {
             // Direct children are checked first, so a match one level down wins over deeper ones.
             // The result then ends with the target's own segment, for example txtAmount[Edit].
-            AutomationElement foundNode1 = targetTreeViewElement.FindFirst(
+            AutomationElement foundChild = targetTreeViewElement.FindFirst(
                 TreeScope.Children,
                 new PropertyCondition(AutomationElement.AutomationIdProperty, automationID)
             );
-            if (foundNode1 != null)
+            if (foundChild != null)
             {
                 return path
                     + automationID + "["
-                    + foundNode1.Current.ControlType.ProgrammaticName.Replace("ControlType.", "")
+                    + foundChild.Current.ControlType.ProgrammaticName.Replace("ControlType.", "")
                     + "]";
             }
 
@@ -311,14 +311,14 @@ namespace UniversalIntegrator
 
             // Fallback, and the only route for an ID without a slash: look among direct children
             // for an automation ID equal to the whole string.
-            AutomationElement foundTarget2 = targetTreeViewElement.FindFirst(
+            AutomationElement foundChild = targetTreeViewElement.FindFirst(
                 TreeScope.Children,
                 new PropertyCondition(AutomationElement.AutomationIdProperty, automationID)
             );
 
-            if (foundTarget2 != null)
+            if (foundChild != null)
             {
-                targetTreeViewItemElement = foundTarget2;
+                targetTreeViewItemElement = foundChild;
             }
             else
             {
@@ -517,12 +517,12 @@ namespace UniversalIntegrator
                     return windowInfo.WindowText;
                 }
 
-                AutomationElement targetElement4 = null;
+                AutomationElement targetElement = null;
                 await Task.Run(() =>
                 {
-                    targetElement4 = GetAutomationElementForWindowHandle(new IntPtr(windowInfo.WindowHandle));
+                    targetElement = GetAutomationElementForWindowHandle(new IntPtr(windowInfo.WindowHandle));
                 });
-                if (targetElement4 == null)
+                if (targetElement == null)
                 {
                     throw new Exception("Target element not found for window handle: " + windowInfo.WindowHandle.ToString());
                 }
@@ -530,7 +530,7 @@ namespace UniversalIntegrator
                 AutomationElement element = null;
                 await Task.Run(() =>
                 {
-                    element = FindDescendantWithAutomationID(targetElement4, path.Path, "");
+                    element = FindDescendantWithAutomationID(targetElement, path.Path, "");
                 });
 
 
