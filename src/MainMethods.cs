@@ -97,7 +97,6 @@ namespace UniversalIntegrator
             // order.
             return Process.GetProcesses()
                 .Where(e => e.SessionId == currentSessionID)
-                .ToList()
                 .OrderBy(e => e.ProcessName)
                 .ToList();
         }
@@ -111,15 +110,10 @@ namespace UniversalIntegrator
 
         private async Task<Process> GetProcess(int processId)
         {
-            int currentSessionID = Process.GetCurrentProcess().SessionId;
-            List<WinInfo> windowList = new List<WinInfo>();
-
             // Filters the session-limited list, so an ID that belongs to another session also
             // counts as not found.
-            List<Process> processes = new List<Process>(
-                    (await GetRunningProcesses())
-                        .Where(p => p.Id == processId).ToList()
-                );
+            List<Process> processes = (await GetRunningProcesses())
+                .Where(p => p.Id == processId).ToList();
             if (!processes.Any())
             {
                 throw new Exception($"No processes found with the ID '{processId}'.");
@@ -182,7 +176,6 @@ namespace UniversalIntegrator
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.RadioButton),
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.ScrollBar),
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Separator),
-                new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Slider),
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Slider),
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Spinner),
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.SplitButton),
@@ -575,10 +568,7 @@ namespace UniversalIntegrator
             // WhenAll returns results in input order, so results[i] always matches the i-th read
             // above. If any read throws PanicException, the await rethrows it and no PaymentInfo
             // is built.
-            string[] results = await Task.WhenAll(new[]
-            {
-                tasks[0], tasks[1], tasks[2], tasks[3], tasks[4], tasks[5]
-            });
+            string[] results = await Task.WhenAll(tasks);
 
             // Cellphone and Email are read here, but SetPaymentInfo never writes them back.
             return new PaymentInfo
